@@ -41,7 +41,7 @@ namespace FileAssociation
         {
             get
             {
-                return Registry.GetValue(Registry.ClassesRoot.Name + "\\" + extension, "", null) as string;
+                return GetValue(Registry.ClassesRoot, extension, "");
             }
             set
             {
@@ -58,7 +58,7 @@ namespace FileAssociation
         {
             get
             {
-                return Registry.GetValue(Registry.CurrentUser.Name + "\\" + WindowsUserChoice, "Progid", null) as string;
+                return GetValue(Registry.CurrentUser, WindowsUserChoice, "Progid");
             }
         }
 
@@ -66,7 +66,7 @@ namespace FileAssociation
         {
             get
             {
-                return Registry.GetValue(Registry.CurrentUser.Name + "\\" + RoamingUserChoice, "ProgId", null) as string;
+                return GetValue(Registry.CurrentUser, RoamingUserChoice, "ProgId");
             }
         }
 
@@ -85,21 +85,23 @@ namespace FileAssociation
         /// </summary>
         public void Create(string progId)
         {
-            CreateKey(Registry.ClassesRoot, extension).SetValue("", progId);
-            CreateKey(Registry.CurrentUser, WindowsUserChoice).SetValue("Progid", progId);
-            CreateKey(Registry.CurrentUser, RoamingUserChoice).SetValue("ProgId", progId);
+            SetValue(Registry.ClassesRoot, extension, "", progId);
+            SetValue(Registry.CurrentUser, WindowsUserChoice, "Progid", progId);
+            SetValue(Registry.CurrentUser, RoamingUserChoice, "ProgId", progId);
         }
 
         public void Create(string progId, PerceivedTypes perceivedType, string contentType, string[] openWithList)
         {
             Create(progId);
 
-            RegistryKey key = CreateKey(Registry.ClassesRoot, extension);
-            key.SetValue("PerceivedType", perceivedType.ToString().ToLower());
-            if (!string.IsNullOrEmpty(contentType))
-                key.SetValue("Content Type", contentType);
-            foreach (string program in openWithList)
-                CreateKey(key, @"OpenWithList\" + program);
+            using (RegistryKey key = CreateKey(Registry.ClassesRoot, extension))
+            {
+                key.SetValue("PerceivedType", perceivedType.ToString().ToLower());
+                if (!string.IsNullOrEmpty(contentType))
+                    key.SetValue("Content Type", contentType);
+                foreach (string program in openWithList)
+                    CreateKey(key, @"OpenWithList\" + program).Close();
+            }
         }
 
         private static RegistryKey CreateKey(RegistryKey parent, string name)
@@ -108,6 +110,22 @@ namespace FileAssociation
             if (key == null)
                 throw new RegistryException("Could not create the key " + name);
             return key;
+        }
+
+        private static string GetValue(RegistryKey root, string name, string valueName)
+        {
+            using (RegistryKey key = root.OpenSubKey(name))
+            {
+                return key == null ? null : key.GetValue(valueName) as string;
+            }
+        }
+
+        private static void SetValue(RegistryKey root, string name, string valueName, string value)
+        {
+            using (RegistryKey key = CreateKey(root, name))
+            {
+                key.SetValue(valueName, value);
+            }
         }
 
         /// <summary>

@@ -42,8 +42,10 @@ namespace FileAssociation
 
         public void Create()
         {
-            if (Registry.ClassesRoot.CreateSubKey(progId) == null)
+            RegistryKey key = Registry.ClassesRoot.CreateSubKey(progId);
+            if (key == null)
                 throw new RegistryException("Could not create the key of " + progId);
+            key.Close();
         }
 
         /// <summary>

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.IO;
+using System.Linq;
 using System.Threading;
 using ExoticArchive;
 using Xunit;
@@ -129,5 +130,41 @@ public class ArchiveTests : IDisposable
         Archive escape = Open(Path.Combine(Data, "escape.ace"));
         Assert.False(escape.OpenFile(1));
         Assert.False(File.Exists(Path.Combine(Path.GetTempPath(), "outside.txt")));
+    }
+
+    const string Listing = "1|3|readme.txt|28|28|2021-03-14 15:09:26\n2|3|notes.txt|26|26|2020-12-31 23:59:58\n3|3|docs\\guide.txt|23|23|2019-07-04 08:30:00\n";
+
+    [Fact]
+    public void ConsoleListsTheArchive()
+    {
+        string output;
+        Assert.Equal(0, MonoProcess.Run("ExoticArchive.exe", out output, Sample));
+        Assert.Equal(Listing, output);
+    }
+
+    [Fact]
+    public void ConsoleExtractsTheArchive()
+    {
+        string output;
+        Assert.Equal(0, MonoProcess.Run("ExoticArchive.exe", out output, Sample, folder));
+        Assert.Equal(Listing + " Extracting readme.txt|100\n Extracting notes.txt|100\n Extracting docs\\guide.txt|100\nExtract Done\n", output);
+        Assert.Equal("A file in a subfolder.\n", Read("docs/guide.txt"));
+    }
+
+    [Fact]
+    public void ConsoleExtractsTheNamedEntries()
+    {
+        string output;
+        Assert.Equal(0, MonoProcess.Run("ExoticArchive.exe", out output, Sample, folder, "docs\\guide.txt", " notes.txt"));
+        Assert.Equal(Listing + "Extract Done\n", output);
+        Assert.Equal(new[] { "docs", "notes.txt" }, Directory.GetFileSystemEntries(folder).Select(Path.GetFileName).OrderBy(n => n));
+    }
+
+    [Fact]
+    public void ConsoleFailsOnAFileThatIsNotAnArchive()
+    {
+        string output;
+        Assert.Equal(1, MonoProcess.Run("ExoticArchive.exe", out output, Path.Combine(Data, "notanarchive.txt")));
+        Assert.Contains("notanarchive.txt", output);
     }
 }

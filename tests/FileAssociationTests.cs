@@ -1,5 +1,4 @@
 using System;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using FileAssociation;
@@ -25,22 +24,7 @@ public class FileAssociationTests : IDisposable
         foreach (string extension in Extensions.Concat(Supported))
             new FileAssociationInfo(extension).Delete();
         Registry.ClassesRoot.DeleteSubKeyTree(ProgId, false);
-        Registry.ClassesRoot.DeleteSubKeyTree("BulkZip", false);
         LocalKey.DeleteSubKeyTree(@"SOFTWARE\" + KeyName, false);
-    }
-
-    public static int Run(string exe, out string output, params string[] args)
-    {
-        ProcessStartInfo start = new ProcessStartInfo("mono", "\"" + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, exe) + "\" \"" + string.Join("\" \"", args) + "\"");
-        start.UseShellExecute = false;
-        start.RedirectStandardOutput = true;
-        start.EnvironmentVariables["MONO_IOMAP"] = "all";
-        using (Process process = Process.Start(start))
-        {
-            output = process.StandardOutput.ReadToEnd();
-            process.WaitForExit();
-            return process.ExitCode;
-        }
     }
 
     // Mono keeps an open key's values in memory, so keys are closed before another process writes them.
@@ -52,7 +36,7 @@ public class FileAssociationTests : IDisposable
     static void Apply(string extensions)
     {
         string output;
-        Assert.Equal(0, Run("FileAssociation.exe", out output, "Apply", ProgId, "FA Test", "FA test archive", KeyName,
+        Assert.Equal(0, MonoProcess.Run("FileAssociation.exe", out output, "Apply", ProgId, "FA Test", "FA test archive", KeyName,
             @"C:\Program Files\FaTest\FaTest.exe", @"C:\Program Files\FaTest\FaTest.exe,0", "An archiver", "FA Tests", extensions));
     }
 
@@ -80,7 +64,7 @@ public class FileAssociationTests : IDisposable
         Assert.True(StartApp.CheckFileAssociation(".uha;.pja;", ProgId, KeyName));
 
         string output;
-        Assert.Equal(0, Run("FileAssociation.exe", out output, "Remove", ProgId, KeyName));
+        Assert.Equal(0, MonoProcess.Run("FileAssociation.exe", out output, "Remove", ProgId, KeyName));
 
         Assert.False(new FileAssociationInfo(".uha").Exists);
         Assert.Null(fai.ProgIDWindows);
@@ -106,12 +90,13 @@ public class FileAssociationTests : IDisposable
     }
 
     [Fact]
-    public void RegisterPointsTheExtensionAtBulkZip()
+    public void RegisterPointsTheExtensionAtTheProgramsOwnProgId()
     {
         StartApp.Register(".fatst3");
 
-        Assert.Equal("BulkZip", Value(Registry.ClassesRoot, ".fatst3", ""));
-        Assert.Equal("\"" + typeof(StartApp).Assembly.Location + "\" \"o\" \"%1\"", Value(Registry.ClassesRoot, @"BulkZip\shell\Open\command", ""));
+        string progId = Value(Registry.ClassesRoot, ".fatst3", "");
+        Assert.Equal("\"" + typeof(StartApp).Assembly.Location + "\" \"o\" \"%1\"", Value(Registry.ClassesRoot, progId + @"\shell\Open\command", ""));
+        Registry.ClassesRoot.DeleteSubKeyTree(progId);
     }
 
     [Fact]

@@ -104,7 +104,7 @@ namespace FileAssociation
             }
         }
 
-        private static RegistryKey CreateKey(RegistryKey parent, string name)
+        internal static RegistryKey CreateKey(RegistryKey parent, string name)
         {
             RegistryKey key = parent.CreateSubKey(name);
             if (key == null)

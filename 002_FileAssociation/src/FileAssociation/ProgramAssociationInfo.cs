@@ -42,10 +42,7 @@ namespace FileAssociation
 
         public void Create()
         {
-            RegistryKey key = Registry.ClassesRoot.CreateSubKey(progId);
-            if (key == null)
-                throw new RegistryException("Could not create the key of " + progId);
-            key.Close();
+            FileAssociationInfo.CreateKey(Registry.ClassesRoot, progId).Close();
         }
 
         /// <summary>
@@ -53,10 +50,8 @@ namespace FileAssociation
         /// </summary>
         public void AddVerb(ProgramVerb verb)
         {
-            using (RegistryKey key = Registry.ClassesRoot.CreateSubKey(progId + @"\shell\" + verb.Name + @"\command"))
+            using (RegistryKey key = FileAssociationInfo.CreateKey(Registry.ClassesRoot, progId + @"\shell\" + verb.Name + @"\command"))
             {
-                if (key == null)
-                    throw new RegistryException("Could not create the " + verb.Name + " verb of " + progId);
                 key.SetValue("", verb.Command);
             }
         }

@@ -19,6 +19,12 @@ public class FileAssociationTests : IDisposable
         get { return new DefaultProgramManager().localKey; }
     }
 
+    // Main makes the error log's folder before anything logs; the tests call the program past Main.
+    public FileAssociationTests()
+    {
+        new FileInfo(StartApp.ErrLogFile).Directory.Create();
+    }
+
     public void Dispose()
     {
         foreach (string extension in Extensions.Concat(Supported))

@@ -69,6 +69,8 @@ public class FileAssociationTests : IDisposable
         Assert.Equal(ProgId, Value(LocalKey, Capabilities + @"\FileAssociations", ".uha"));
         Assert.True(StartApp.CheckFileAssociation(".uha;.pja;", ProgId, KeyName));
 
+        // A hive whose Default Programs list does not name the program is passed over.
+        LocalKey.CreateSubKey(@"SOFTWARE\RegisteredApplications").Close();
         string output;
         Assert.Equal(0, MonoProcess.Run("FileAssociation.exe", out output, "Remove", ProgId, KeyName));
 

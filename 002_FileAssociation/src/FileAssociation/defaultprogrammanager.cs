@@ -54,12 +54,14 @@ namespace FileAssociation
                 // order is reversed.
                 AddToDefaultList(UniqueProgId, ProgramName, KeyName, ExecutablePath, ProgramIcon, ProgDescription, localKey);
                 AddToDefaultList(UniqueProgId, ProgramName, KeyName, ExecutablePath, ProgramIcon, ProgDescription, userKey);
+                return true;
             }
             else
                 if (warnaOS.Contains("Windows 8") || warnaOS.Contains("Windows 10"))
                 {
                     AddToDefaultList(UniqueProgId, ProgramName, KeyName, ExecutablePath, ProgramIcon, ProgDescription, userKey);
                     AddToDefaultList(UniqueProgId, ProgramName, KeyName, ExecutablePath, ProgramIcon, ProgDescription, localKey);
+                    return true;
                 }
 
             return false;
@@ -121,11 +123,11 @@ namespace FileAssociation
                 keyReg.SetValue(UniqueProgId, ("SOFTWARE\\" + KeyName + "\\Capabilities"));
             }
 
-            keyCap = null;
-            keyIcon = null;
-            keyCmd = null;
-            keyFileEx = null;
-            keyReg = null;
+            if (keyCap != null) keyCap.Close();
+            if (keyIcon != null) keyIcon.Close();
+            if (keyCmd != null) keyCmd.Close();
+            if (keyFileEx != null) keyFileEx.Close();
+            if (keyReg != null) keyReg.Close();
         }
 
         /// <summary>
@@ -171,15 +173,14 @@ namespace FileAssociation
 
             if (keyReg != null)
             {                
-                // DeleteValue throws ArgumentException when the value is absent, so the
-                // application must already be listed in this hive.
-                keyReg.DeleteValue(UniqueProgId);
+                // A hive that does not list the application is passed over.
+                keyReg.DeleteValue(UniqueProgId, false);
             }
 
-            keyCap = null;
-            keyIcon = null;
-            keyCmd = null;
-            keyReg = null;
+            if (keyCap != null) keyCap.Close();
+            if (keyIcon != null) keyIcon.Close();
+            if (keyCmd != null) keyCmd.Close();
+            if (keyReg != null) keyReg.Close();
             return true;
         }
 
@@ -203,12 +204,14 @@ namespace FileAssociation
                     if (keyfile != null)
                     {
                         keyfile.SetValue(Ext, UniqueProgId);
+                        keyfile.Close();
                     }
 
                     keyfile = userKey.OpenSubKey(key, true);
                     if (keyfile != null)
                     {
                         keyfile.SetValue(Ext, UniqueProgId);
+                        keyfile.Close();
                     }
 
                     keyfile = null;
@@ -244,12 +247,14 @@ namespace FileAssociation
                     if (keyfile != null)
                     {
                         keyfile.SetValue(Ext, "");
+                        keyfile.Close();
                     }
 
                     keyfile = userKey.OpenSubKey(key, true);
                     if (keyfile != null)
                     {
                         keyfile.SetValue(Ext, "");
+                        keyfile.Close();
                     }
 
                     keyfile = null;
@@ -294,6 +299,10 @@ namespace FileAssociation
             {
                 string text = "Module : " + MethodBase.GetCurrentMethod().Name + Environment.NewLine + e.ToString() + Environment.NewLine;
                 File.AppendAllText(StartApp.ErrLogFile, text);
+            }
+            finally
+            {
+                if (keyfile != null) keyfile.Close();
             }
 
             return false;

@@ -30,6 +30,7 @@ public class FileAssociationTests : IDisposable
         foreach (string extension in Extensions.Concat(Supported))
             new FileAssociationInfo(extension).Delete();
         Registry.ClassesRoot.DeleteSubKeyTree(ProgId, false);
+        LocalKey.DeleteSubKeyTree(@"SOFTWARE\Classes\" + ProgId, false);
         LocalKey.DeleteSubKeyTree(@"SOFTWARE\" + KeyName, false);
     }
 

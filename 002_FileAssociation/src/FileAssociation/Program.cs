@@ -208,8 +208,9 @@ namespace FileAssociation
             {
                 // The "BulkZip" ProgID is created on first use so the extension key below never
                 // points at a missing class.
-                if (Registry.ClassesRoot.OpenSubKey("BulkZip") == null) CreateProgramExtension();
+                using (RegistryKey probe = Registry.ClassesRoot.OpenSubKey("BulkZip")) if (probe == null) CreateProgramExtension();
 
+                if (key != null) key.Close();
                 key = Registry.ClassesRoot.OpenSubKey(Extension, true);
                 if (key == null) key = Registry.ClassesRoot.CreateSubKey(Extension);
 
@@ -222,7 +223,7 @@ namespace FileAssociation
                 RegistryKey associationKey = Registry.CurrentUser.OpenSubKey(associationKeyPath, RegistryKeyPermissionCheck.ReadWriteSubTree, RegistryRights.QueryValues | RegistryRights.EnumerateSubKeys | RegistryRights.Notify | RegistryRights.ReadPermissions | RegistryRights.ChangePermissions);
                 if (associationKey == null)
                 {
-                    Registry.CurrentUser.CreateSubKey(associationKeyPath);
+                    Registry.CurrentUser.CreateSubKey(associationKeyPath).Close();
                     associationKey = Registry.CurrentUser.OpenSubKey(associationKeyPath, RegistryKeyPermissionCheck.ReadWriteSubTree, RegistryRights.QueryValues | RegistryRights.EnumerateSubKeys | RegistryRights.Notify | RegistryRights.ReadPermissions | RegistryRights.ChangePermissions);
                 }
 
@@ -234,6 +235,7 @@ namespace FileAssociation
                     rsecurity.AddAccessRule(new RegistryAccessRule("Administrator", RegistryRights.FullControl, InheritanceFlags.ContainerInherit | InheritanceFlags.ObjectInherit, PropagationFlags.InheritOnly, AccessControlType.Allow));
                     associationKey.SetAccessControl(rsecurity);
 
+                    associationKey.Close();
                     associationKey = Registry.CurrentUser.OpenSubKey(@"Software\Microsoft\Windows\CurrentVersion\Explorer\FileExts\" + extensionKey + @"\UserChoice", RegistryKeyPermissionCheck.ReadWriteSubTree, RegistryRights.FullControl);
 
                     string subKeyUsr = System.Environment.UserDomainName + "\\" + System.Environment.UserName;
@@ -293,6 +295,8 @@ namespace FileAssociation
             {
                 File.AppendAllText(ErrLogFile, "Module : " + MethodBase.GetCurrentMethod().Name + Environment.NewLine + ex.ToString() + Environment.NewLine);
             }
+            if (key3 != null) key3.Close();
+            if (key4 != null) key4.Close();
         }
 
 
@@ -340,6 +344,7 @@ namespace FileAssociation
                     regKey = Registry.ClassesRoot.OpenSubKey(_ProgramID + "\\DefaultIcon");
                     if (regKey != null)
                     {
+                        regKey.Close();
                         regKey = Registry.ClassesRoot.OpenSubKey(_ProgramID + "\\shell\\open\\command");
                         if (regKey != null)
                         {
@@ -388,10 +393,11 @@ namespace FileAssociation
                 // records the message in LastError and false is returned.
                 CreateProgramID(_ProgramID, _ProgExtDesc, _ProgramIcon, _ProgramAuthor, Command, _ProgramDescription, ref regMainKey);
 
+                regMainKey.Close();
                 regMainKey = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Classes\" + _ProgramID, true);
                 if (regMainKey == null)
                 {
-                    regMainKey = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Classes" + _ProgramID);
+                    regMainKey = Registry.LocalMachine.CreateSubKey(@"SOFTWARE\Classes\" + _ProgramID);
                 }
                 CreateProgramID(_ProgramID, _ProgExtDesc, _ProgramIcon, _ProgramAuthor, Command, _ProgramDescription, ref regMainKey);
 
@@ -403,6 +409,10 @@ namespace FileAssociation
             catch (Exception ex)
             {
                 LastError = ex.Message;
+            }
+            finally
+            {
+                if (regMainKey != null) regMainKey.Close();
             }
 
             return false;
@@ -456,9 +466,9 @@ namespace FileAssociation
                 regDefaultIconKey.SetValue("", Command);
             }
 
-            regKey = null;
-            regDefaultIconKey = null;
-            regAppKey = null;
+            if (regKey != null) regKey.Close();
+            if (regDefaultIconKey != null) regDefaultIconKey.Close();
+            if (regAppKey != null) regAppKey.Close();
 
         }
 
@@ -472,6 +482,7 @@ namespace FileAssociation
                 regMainKey = Registry.ClassesRoot.OpenSubKey(_ProgramID);
                 if (regMainKey != null)
                 {
+                    regMainKey.Close();
                     // DeleteSubKeyTree removes the whole ProgID, including DefaultIcon,
                     // Application and shell.
                     Registry.ClassesRoot.DeleteSubKeyTree(_ProgramID);
@@ -480,7 +491,8 @@ namespace FileAssociation
                 regMainKey = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Classes\" + _ProgramID);
                 if (regMainKey != null)
                 {
-                    Registry.ClassesRoot.DeleteSubKeyTree(@"SOFTWARE\Classes" + _ProgramID);
+                    regMainKey.Close();
+                    Registry.LocalMachine.DeleteSubKeyTree(@"SOFTWARE\Classes\" + _ProgramID);
                 }
 
                 return true;

@@ -207,13 +207,14 @@ namespace ExoticArchive
                     ArchiveFilenames = new string[AceDllWrapped.AceWrap.FileList.Count];
                     DateModified = new DateTime[AceDllWrapped.AceWrap.FileList.Count];
 
+                    UncompressedSize = 0;
+                    FileCount = 0;
+
                     for (int i = 0; i < AceDllWrapped.AceWrap.FileList.Count; i++)
                     {
                         Filenames[i] = AceDllWrapped.AceWrap.FileList[i].FileName;
                         ArchiveFilenames[i] = AceDllWrapped.AceWrap.FileList[i].FileName;
-                        // UncompressedSize and FileCount are added to, never reset, so calling
-                        // this twice on one instance accumulates. Filesizes holds each entry's
-                        // compressed size.
+                        // Filesizes holds each entry's compressed size.
                         UncompressedSize = UncompressedSize + AceDllWrapped.AceWrap.FileList[i].UnCompressedSize;
                         Filesizes[i] = AceDllWrapped.AceWrap.FileList[i].CompressedSize;
                         DateModified[i] = AceDllWrapped.AceWrap.FileList[i].FileDateTime;
@@ -311,13 +312,15 @@ namespace ExoticArchive
                 catch (Exception ex)
                 {
                     // Rethrowing inside DoWork makes the exception end up in args.Error, which the
-                    // completion handler does not inspect.
+                    // completion handler shows before the done event.
                     throw ex;
                 }
             };
 
             worker.RunWorkerCompleted += (s, args) =>
             {
+                if (args.Error != null) MessageBox.Show("Error While Extracting Archive");
+
                 OnExtractionDone(new System.EventArgs());
 
                 AceDllWrapped.AceWrap.FileOverwrite -= new AceDllWrapped.AceWrap.FileOverwriteHandler(AceWrap_FileOverwrite);
@@ -329,6 +332,8 @@ namespace ExoticArchive
 
         private void AceWrap__ExtractProg(ProgressArgs e)
         {
+            OnExtractionProgress(e);
+
             if (PrintConsole == true)
             {
                 Console.WriteLine(" Extracting " + e.FileName + "|" + e.PercentDone);
@@ -380,7 +385,7 @@ namespace ExoticArchive
 
                         // PercentageExtracted is written from the worker thread, and the progress
                         // event is raised on that thread rather than the UI thread.
-                        OnExtractionProgress(new ProgressArgs(FilenamestoExtract[i], PercentageExtracted, i, Filenames.Length));
+                        OnExtractionProgress(new ProgressArgs(FilenamestoExtract[i], PercentageExtracted, i, FilestoExtract.Length));
                     }
                 }
                 catch
@@ -420,7 +425,7 @@ namespace ExoticArchive
 
                         PercentageExtracted = ((float)i / (float)FilestoExtract.Length) * 100;
 
-                        OnExtractionProgress(new ProgressArgs(FilestoExtract[i], PercentageExtracted, i, Filenames.Length));
+                        OnExtractionProgress(new ProgressArgs(FilestoExtract[i], PercentageExtracted, i, FilestoExtract.Length));
                     }
                 }
                 catch

@@ -97,10 +97,12 @@ namespace ExoticArchive
         }
 
         /// <summary>
-        /// Each call replaces the Ace instance, so handlers stay attached to the old one.
+        /// Each call that opens an archive replaces the Ace instance, so handlers stay attached to
+        /// the old one; a call that fails keeps the instance that the public arrays describe.
         /// </summary>
         public bool OpenArchive(string filename)
         {
+            Ace OpenedAce = NewAce ?? new Ace();
             NewAce = new Ace();
 
             if (NewAce.TestArchive(filename))
@@ -119,7 +121,7 @@ namespace ExoticArchive
                 {
                     // An archive with no entries counts as a failed open, and the public arrays
                     // keep their previous values.
-                    if (NewAce.FileCount == 0) { return false; }
+                    if (NewAce.FileCount == 0) { NewAce = OpenedAce; return false; }
 
                     Filenames = NewAce.Filenames;
                     Filesizes = NewAce.Filesizes;
@@ -132,11 +134,12 @@ namespace ExoticArchive
                     return true;
                 }
 
+                NewAce = OpenedAce;
                 return false;
             }
 
 
-
+            NewAce = OpenedAce;
             return false;
         }
 

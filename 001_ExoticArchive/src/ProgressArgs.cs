@@ -1,8 +1,9 @@
 namespace ExoticArchive
 {
     /// <summary>
-    /// Progress payload raised after each entry of a selective extraction; FileIndex is zero-based
-    /// and TotalFiles is the archive's entry count, not the number of entries selected.
+    /// Progress payload raised after each entry of a selective extraction, where FileIndex is
+    /// zero-based and TotalFiles is the number of entries selected, and as each entry of a full
+    /// extraction goes, where TotalFiles is 0.
     /// </summary>
     public class ProgressArgs : System.EventArgs
     {

@@ -29,7 +29,7 @@ public static class OsInfo
             {
                 case 0: operatingSystem = "95"; break;
                 case 10:
-                    if (vs.Revision.ToString() == "2222A") operatingSystem = "98SE";
+                    if (vs.Build == 2222) operatingSystem = "98SE";
                     else operatingSystem = "98";
                     break;
                 case 90: operatingSystem = "Me"; break;

@@ -83,9 +83,9 @@ public static class OsInfo
     private static String identifier(string wmiClass, string wmiProperty)
     {
         string result = "";
-        System.Management.ManagementClass mc = new System.Management.ManagementClass(wmiClass);
-        System.Management.ManagementObjectCollection moc = mc.GetInstances();
-        foreach (System.Management.ManagementObject mo in moc)
+        ManagementClass mc = new ManagementClass(wmiClass);
+        ManagementObjectCollection moc = mc.GetInstances();
+        foreach (ManagementObject mo in moc)
             if (result == "")
             {
                 try
@@ -98,24 +98,18 @@ public static class OsInfo
                 }
             }
         mc.Dispose();
-        mc = null;
-        moc.Dispose();
         moc.Dispose();
         return result;
     }
     public static string BaseBoardId()
     {        
         // Dashes and spaces are removed, so "AB-12 34" becomes "AB1234".
-        string bobardid = identifier("Win32_BaseBoard", "SerialNumber").Replace("-", "").Replace(" ", "").Trim();        
-
-        return bobardid;
+        return identifier("Win32_BaseBoard", "SerialNumber").Replace("-", "").Replace(" ", "").Trim();
     }
 
     public static string GetHddSerial()
     {
         // Uses the same cleanup as BaseBoardId, taking the first drive WMI returns.
-        string hddid = identifier("Win32_DiskDrive", "SerialNumber").Replace("-", "").Replace(" ", "").Trim();
-        
-        return hddid;
+        return identifier("Win32_DiskDrive", "SerialNumber").Replace("-", "").Replace(" ", "").Trim();
     }
 }

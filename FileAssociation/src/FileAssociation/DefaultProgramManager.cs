@@ -1,9 +1,6 @@
 using System;
-using System.Linq;
 using Microsoft.Win32;
 
-using System.Security.Cryptography;
-using System.Resources;
 using System.IO;
 using System.Reflection;
 
@@ -15,7 +12,7 @@ namespace FileAssociation
     /// </summary>
     public  class DefaultProgramManager
     {
-        #region Propities
+        #region Properties
 
         public RegistryKey userKey
         {
@@ -44,11 +41,11 @@ namespace FileAssociation
         #region Associate
         public bool AddToDefaultList(string UniqueProgId, string ProgramName, string KeyName, string ExecutablePath, string ProgramIcon, string ProgDescription)
         {
-            string warnaOS = OsInfo.getOSInfo();
+            string osName = OsInfo.getOSInfo();
 
             // The string comes from OsInfo.getOSInfo, such as "Windows 7 Service Pack 1". Any
             // version other than 7, 8 or 10 writes nothing.
-            if (warnaOS.Contains("Windows 7"))
+            if (osName.Contains("Windows 7"))
             {
                 // On Windows 7 the machine hive is written before the user hive. On 8 and 10 the
                 // order is reversed.
@@ -57,7 +54,7 @@ namespace FileAssociation
                 return true;
             }
             else
-                if (warnaOS.Contains("Windows 8") || warnaOS.Contains("Windows 10"))
+                if (osName.Contains("Windows 8") || osName.Contains("Windows 10"))
                 {
                     AddToDefaultList(UniqueProgId, ProgramName, KeyName, ExecutablePath, ProgramIcon, ProgDescription, userKey);
                     AddToDefaultList(UniqueProgId, ProgramName, KeyName, ExecutablePath, ProgramIcon, ProgDescription, localKey);
@@ -120,7 +117,7 @@ namespace FileAssociation
             if (keyReg != null)
             {
                 // The value is the Capabilities path relative to the hive root, not a full path.
-                keyReg.SetValue(UniqueProgId, ("SOFTWARE\\" + KeyName + "\\Capabilities"));
+                keyReg.SetValue(UniqueProgId, "SOFTWARE\\" + KeyName + "\\Capabilities");
             }
 
             if (keyCap != null) keyCap.Close();
@@ -214,7 +211,6 @@ namespace FileAssociation
                         keyfile.Close();
                     }
 
-                    keyfile = null;
                     return true;
                 }
             }
@@ -257,7 +253,6 @@ namespace FileAssociation
                         keyfile.Close();
                     }
 
-                    keyfile = null;
                     return true;
                 }
             }

@@ -2,7 +2,6 @@ using Microsoft.Win32;
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.Linq;
 using System.Reflection;
 using System.Security.AccessControl;
 using System.Security.Principal;
@@ -178,7 +177,6 @@ namespace FileAssociation
                 if (!string.IsNullOrEmpty(tabExt[i]) && ( !fai.Exists || fai.ProgID != ProgId  ||  fai.ProgIDWindows != ProgId  ||  fai.ProgIDRoaming != ProgId  ||   !objDpm.CheckExtFromDefaultList(ProgId, KeyName, tabExt[i]) ))
                 {
                     returnResult = false;
-                    fai = null;
                     MissingExt = MissingExt  + tabExt[i] + ";";
                     if (!bCheckAllExt)
                     {
@@ -200,8 +198,6 @@ namespace FileAssociation
 
         public static void Register(string Extension)
         {
-            string extensionKey = Extension;
-
             RegistryKey key = Registry.ClassesRoot.OpenSubKey(Extension, true);
 
             try
@@ -216,7 +212,7 @@ namespace FileAssociation
 
                 key.SetValue("", "BulkZip");
 
-                string associationKeyPath = @"Software\Microsoft\Windows\CurrentVersion\Explorer\FileExts\" + extensionKey + @"\UserChoice";
+                string associationKeyPath = @"Software\Microsoft\Windows\CurrentVersion\Explorer\FileExts\" + Extension + @"\UserChoice";
                 // The key is opened with ChangePermissions so its ACL can be replaced before
                 // values are written. A missing key is created and then reopened with the same
                 // rights.
@@ -236,9 +232,9 @@ namespace FileAssociation
                     associationKey.SetAccessControl(rsecurity);
 
                     associationKey.Close();
-                    associationKey = Registry.CurrentUser.OpenSubKey(@"Software\Microsoft\Windows\CurrentVersion\Explorer\FileExts\" + extensionKey + @"\UserChoice", RegistryKeyPermissionCheck.ReadWriteSubTree, RegistryRights.FullControl);
+                    associationKey = Registry.CurrentUser.OpenSubKey(associationKeyPath, RegistryKeyPermissionCheck.ReadWriteSubTree, RegistryRights.FullControl);
 
-                    string subKeyUsr = System.Environment.UserDomainName + "\\" + System.Environment.UserName;
+                    string subKeyUsr = Environment.UserDomainName + "\\" + Environment.UserName;
                     RegistrySecurity rsecurity2 = new RegistrySecurity();
                     // The second ACL replaces the first and leaves the current user without
                     // SetValue rights on this key.
@@ -275,7 +271,7 @@ namespace FileAssociation
             string programPath = GetProgramPath();
             // The command has the form "<exe>" "o" "%1", so the program gets the "o" switch
             // followed by the clicked file.
-            string open = "" + '"' + programPath + '"' + ' ' + '"' + "o" + '"' + ' ' + '"' + "%1" + '"';
+            string open = "\"" + programPath + "\" \"o\" \"%1\"";
             // ",0" selects the first icon resource in the executable.
             string defaultIcon = programPath + ",0";
 
@@ -311,14 +307,10 @@ namespace FileAssociation
             RegistryKey regKey = Registry.CurrentUser.OpenSubKey(MainRegKey, true);
             if (regKey != null)
             {
-                string regKeySubKeyVerification = "";
-                if (regKey != null)
+                string storedPath = regKey.GetValue("Path") as string;
+                if (storedPath != null)
                 {
-                    regKeySubKeyVerification = regKey.GetValue("Path") as string;
-                    if (regKeySubKeyVerification != null)
-                    {
-                        regKey.SetValue("Path", Assembly.GetExecutingAssembly().Location);
-                    }
+                    regKey.SetValue("Path", Assembly.GetExecutingAssembly().Location);
                 }
             }
             if (regKey != null) regKey.Close();
@@ -377,7 +369,7 @@ namespace FileAssociation
 
             // The file path and %1 are each quoted so that paths with spaces reach the program as
             // single arguments.
-            string Command = "" + '"' + _ProgramFile + '"' + ' ' + '"' + "%1" + '"';
+            string Command = "\"" + _ProgramFile + "\" \"%1\"";
             RegistryKey regMainKey = null;
             try
             {
@@ -427,7 +419,7 @@ namespace FileAssociation
         private static void CreateProgramID(string _ProgramID, string _ProgExtDesc, string _ProgramIcon, string _ProgramAuthor, string Command, string _ProgramDescription, ref RegistryKey regMainKey)
         {
             RegistryKey regKey = null;
-            RegistryKey regDefaultIconKey = null;
+            RegistryKey regCommandKey = null;
             RegistryKey regAppKey = null;
 
             if (regMainKey != null)
@@ -456,18 +448,18 @@ namespace FileAssociation
                 regAppKey.SetValue("ApplicationIcon", _ProgramIcon);
             }
 
-            regDefaultIconKey = regMainKey.OpenSubKey(@"shell\open\command", true);
-            if (regDefaultIconKey == null)
+            regCommandKey = regMainKey.OpenSubKey(@"shell\open\command", true);
+            if (regCommandKey == null)
             {
-                regDefaultIconKey = regMainKey.CreateSubKey(@"shell\open\command");
+                regCommandKey = regMainKey.CreateSubKey(@"shell\open\command");
             }
-            if (regDefaultIconKey != null)
+            if (regCommandKey != null)
             {
-                regDefaultIconKey.SetValue("", Command);
+                regCommandKey.SetValue("", Command);
             }
 
             if (regKey != null) regKey.Close();
-            if (regDefaultIconKey != null) regDefaultIconKey.Close();
+            if (regCommandKey != null) regCommandKey.Close();
             if (regAppKey != null) regAppKey.Close();
 
         }

@@ -381,7 +381,7 @@ namespace ExoticArchive
                         // The percent is computed before counting the entry just finished. For 4
                         // entries it reports 0, 25, 50 and 75, never 100; completion is signalled
                         // only by the done event.
-                        PercentageExtracted = ((float)i / (float)FilestoExtract.Length) * 100;
+                        PercentageExtracted = ((float)i / FilestoExtract.Length) * 100;
 
                         // PercentageExtracted is written from the worker thread, and the progress
                         // event is raised on that thread rather than the UI thread.
@@ -423,7 +423,7 @@ namespace ExoticArchive
                         // them untrimmed.
                         AceDllWrapped.AceWrap.CallAceExtract(ArchiveName, FilestoExtract[i].Trim(), Filepath, 0);
 
-                        PercentageExtracted = ((float)i / (float)FilestoExtract.Length) * 100;
+                        PercentageExtracted = ((float)i / FilestoExtract.Length) * 100;
 
                         OnExtractionProgress(new ProgressArgs(FilestoExtract[i], PercentageExtracted, i, FilestoExtract.Length));
                     }
